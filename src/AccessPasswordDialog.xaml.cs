@@ -92,7 +92,9 @@ public partial class AccessPasswordDialog : Window
         }
         finally
         {
-            SaveBtn.IsEnabled = true;
+            // After a success DisableInputs has turned the boxes off, and the button stays off
+            // with them so the same request can't be sent again.
+            SaveBtn.IsEnabled = CurrentBox.IsEnabled;
         }
     }
 
@@ -125,7 +127,9 @@ public partial class AccessPasswordDialog : Window
         }
         finally
         {
-            RemoveBtn.IsEnabled = true;
+            // After a success DisableInputs has turned the boxes off, and the button stays off
+            // with them so the same request can't be sent again.
+            RemoveBtn.IsEnabled = CurrentBox.IsEnabled;
         }
     }
 

@@ -12,6 +12,7 @@ public partial class SosWindow : Window
 {
     private bool _busy;
     private string _requestId = "";
+    private string _code = "";
     private readonly DispatcherTimer _poll = new() { Interval = TimeSpan.FromSeconds(2) };
 
     public SosWindow()
@@ -93,6 +94,7 @@ public partial class SosWindow : Window
             if (r.State == "pending" && !string.IsNullOrEmpty(r.RequestId))
             {
                 _requestId = r.RequestId!;
+                _code = digits;
                 SetStatus("Waiting for the customer to click Allow…", "Faint");
                 _poll.Start();
                 // _busy stays true, so typing can't re-enable Connect until PollStatus or Reset
@@ -118,9 +120,11 @@ public partial class SosWindow : Window
         if (string.IsNullOrEmpty(_requestId)) return;
         try
         {
-            // Polls with the digits as they are now, so editing the box during the wait changes
-            // what gets sent.
-            var r = await App.Api.SosConnectStatusAsync(Digits, _requestId);
+            // Polls with the code that Connect sent, whatever the box holds now.
+            var r = await App.Api.SosConnectStatusAsync(_code, _requestId);
+            // Polling stopped while this answer was awaited (cancelled, or an earlier tick
+            // already opened the session): it is no longer wanted.
+            if (!_poll.IsEnabled) return;
             switch (r.State)
             {
                 case "approved":
