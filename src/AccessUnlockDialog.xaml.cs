@@ -17,8 +17,8 @@ public partial class AccessUnlockDialog : Window
     private void Pin_KeyDown(object sender, KeyEventArgs e)
     {
         // Enter reuses the click handler. Unlock is not IsDefault, so this is the only keyboard
-        // route to unlocking.
-        if (e.Key == Key.Enter) Unlock_Click(sender, e);
+        // route to unlocking; it is skipped while the button is off for a request in flight.
+        if (e.Key == Key.Enter && UnlockBtn.IsEnabled) Unlock_Click(sender, e);
     }
 
     private async void Unlock_Click(object sender, RoutedEventArgs e)

@@ -65,6 +65,8 @@ public partial class SessionWindow : Window
         // Init runs after Loaded because WebView2 needs the control to be in a live window before
         // its core can start.
         Loaded += async (_, _) => await Init();
+        // A running timer is held by the dispatcher and would keep the closed window alive.
+        Closed += (_, _) => _timer.Stop();
     }
 
     private async Task Init()
@@ -125,7 +127,7 @@ public partial class SessionWindow : Window
         try
         {
             // Parse failures and wrong-typed properties throw and are dropped by the catch below.
-            var doc = JsonDocument.Parse(raw);
+            using var doc = JsonDocument.Parse(raw);
             var root = doc.RootElement;
             var t = root.TryGetProperty("t", out var tv) ? tv.GetString() : null;
             if (t == "state") UpdateState(root);

@@ -21,7 +21,7 @@ public partial class SosWindow : Window
         // An unparsable base URL keeps the placeholder text from the XAML.
         try { LinkText.Text = new Uri(App.Api.BaseUrl).Host + "/sos"; } catch { /* keep default */ }
         // A slow poll can overlap the next tick, because the timer keeps running while the await
-        // is pending.
+        // is pending; PollStatus drops an answer that arrives after polling stopped.
         _poll.Tick += async (_, _) => await PollStatus();
         Loaded += (_, _) => CodeBox.Focus();
         Closed += (_, _) => _poll.Stop();
@@ -147,6 +147,9 @@ public partial class SosWindow : Window
                 // "pending" → keep polling
             }
         }
+        // A refused session or request won't mend itself by polling, so the wait ends here.
+        catch (UnauthorizedAccessException) { _poll.Stop(); Reset("Your session expired. Please sign in again."); }
+        catch (ApiException) { _poll.Stop(); Reset("The code expired — ask for the code currently on their screen."); }
         catch { /* transient network error — try again next tick */ }
     }
 
